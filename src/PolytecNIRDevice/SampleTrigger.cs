@@ -1,0 +1,10 @@
+namespace ELBELIA.Mirus.Attachments.PolytecNIR
+{
+    public enum SampleTrigger
+    {
+        External,
+        FlushStart,
+        EnterPress,
+        PlotEvac
+    }
+}
