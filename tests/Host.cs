@@ -35,10 +35,11 @@ namespace PolytecNir.Tests
         public PolytecNirDevice Device { get; private set; }
         public List<string> Warnings { get; } = new List<string>();
         public List<string> Errors { get; } = new List<string>();
-        public bool RetryOnError { get; set; }
+        public int RetriesOnError { get; set; }
 
-        public PolytecNirDevice Load()
+        public PolytecNirDevice Load(PolytechDeviceSettings settings = null)
         {
+            settings?.Save(Path.Combine(ConfigurationRoot, "PolytechNirDeviceSettings.cfg"));
             Creator = new PolytecNirDeviceCreator();
             Device = (PolytecNirDevice)Creator.CreatePlugin(new PluginConfiguration
             {
@@ -53,8 +54,22 @@ namespace PolytecNir.Tests
             Device.ErrorOccurred += (s, e) =>
             {
                 Errors.Add(e.Message);
-                e.Retry = e.CanRetry && RetryOnError;
+                e.Retry = e.CanRetry && RetriesOnError-- > 0;
             };
+            return Device;
+        }
+
+        /// <summary>Loads and enables the plugin with HOP's ini in the stand-in's folder.</summary>
+        public PolytecNirDevice Enable(Iris iris, int constituents = 2, SampleTrigger trigger = SampleTrigger.External, int processDataDelay = 7500)
+        {
+            Load(new PolytechDeviceSettings
+            {
+                PolytecPredOnlineConfigFolder = iris.Folder,
+                ConstituentsCount = constituents,
+                SampleTrigger = trigger,
+                PolytecProcessDataDelay = processDataDelay
+            });
+            Device.Enable();
             return Device;
         }
 

@@ -1699,7 +1699,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 separator = listSeparator.ToString(CultureInfo.InvariantCulture);
             }
 
-            var csvFieldData = lines.Last(s => !string.IsNullOrWhiteSpace(s)).Split(Convert.ToChar(separator));
+            var csvFieldData = new CsvImporter(new StringReader(lines.Last(s => !string.IsNullOrWhiteSpace(s))), separator).ExtractCsvPayload().CsvPayload.Header.ToArray();
             if (lines.Length > 2)
             {
                 Logger.DebugFormatted("CSV file currently has {0} lines of data", lines.Length);

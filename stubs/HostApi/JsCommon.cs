@@ -1,8 +1,9 @@
 // Stand-in for the JS.Common library the Mirus host ships (JS.Common.Csv, JS.Common.Units).
-// CSV parsing is handed to the framework's Microsoft.VisualBasic.FileIO.TextFieldParser (RFC 4180 quoting).
+// CSV parsing (RFC 4180 quoting) is handed to the served CsvHelper package: Debian's Mono has no Microsoft.VisualBasic.
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.VisualBasic.FileIO;
+using System.Linq;
+using CsvHelper;
 
 namespace JS.Common.Units
 {
@@ -47,23 +48,20 @@ namespace JS.Common.Csv
         public CsvExtraction ExtractCsvPayload()
         {
             var extraction = new CsvExtraction();
-            using (var parser = new TextFieldParser(_reader) { HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false })
+            var options = new CsvReaderOptions
             {
-                parser.SetDelimiters(_separator);
-                while (!parser.EndOfData)
+                Separator = _separator[0],
+                HasHeader = false,
+                TrackLineNumbers = true,
+                OnMalformedRecord = record => extraction.ParseErrors.Add(new CsvParseError { LineNumbers = { record.LineNumber }, Message = record.Reason.ToString() })
+            };
+            using (var reader = CsvReader.Create(_reader, options, true))
+            {
+                while (reader.Read())
                 {
-                    try
-                    {
-                        var fields = parser.ReadFields();
-                        if (extraction.CsvPayload.Header == null) extraction.CsvPayload.Header = fields;
-                        else extraction.CsvPayload.Data.Add(fields);
-                    }
-                    catch (MalformedLineException ex)
-                    {
-                        var error = new CsvParseError { Message = ex.Message };
-                        error.LineNumbers.Add(parser.ErrorLineNumber);
-                        extraction.ParseErrors.Add(error);
-                    }
+                    var fields = Enumerable.Range(0, reader.FieldCount).Select(reader.GetString).ToList();
+                    if (extraction.CsvPayload.Header == null) extraction.CsvPayload.Header = fields;
+                    else extraction.CsvPayload.Data.Add(fields);
                 }
             }
             return extraction;
