@@ -1287,12 +1287,12 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                         Logger.Warn("Failed to read a data file after sample was triggered");
                     }
                 }
+                ConstituentData.Clear();
             }
             finally
             {
                 _sampleEvent.Set();
             }
-            ConstituentData.Clear();
         }
 
         private void UpdateDataSourceValues()
