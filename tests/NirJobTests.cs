@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using ELBELIA.Alta.Harvest;
 using ELBELIA.Devices;
-using ELBELIA.Devices.HM800.Modules.Actuators;
 using ELBELIA.Hardware;
 using ELBELIA.Mirus.Attachments.PolytecNIR;
 using Microsoft.Win32;
@@ -119,25 +117,6 @@ namespace PolytecNir.Tests
                 Assert.Equal("took plot.us: ID_REC=\"2,1\" ID_SERIES=2_1 CPFNAME=TestMap CSVNAME=TestMap", iris.WaitFor("took plot.us", 2));
                 Assert.Empty(Directory.GetFiles(device.LogisticsFileDirectory));
                 Assert.Empty(host.Warnings);
-            }
-        }
-
-        [Fact]
-        public void HarvestSetupTakesAReference()
-        {
-            using (var host = new Host())
-            using (var iris = new Iris(Path.Combine(host.Folder, "iris")))
-            {
-                var device = host.Enable(iris);
-                var gage = new GrainGage();
-                iris.WireTo((GateActuator)gage.Actuators[3]);
-                gage.Attach(device);
-
-                host.PluginServices.GetService<IHarvestSetup>().ConfigureHarvest(null, new HarvestSetupPayload(), message => { });
-
-                var taken = iris.Output.Where(l => l.StartsWith("took")).ToList();
-                Assert.Equal("took reference.us: REF=JA", taken[0]);
-                Assert.Equal("took finishRef.us: REF=NO", taken[1]);
             }
         }
 

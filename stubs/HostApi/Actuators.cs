@@ -2,7 +2,6 @@
 // (ELBELIA.Devices.Actuators, .HM800.Modules.Actuators, .Commands, .Scripting).
 // A gate's Cycle really takes its transition and open times; Opened stands for the trigger cable wired to it.
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using ELBELIA.Devices.Commands;
 
@@ -42,13 +41,14 @@ namespace ELBELIA.Devices.HM800.Modules.Actuators
 
         public CommandResult Cycle(object parameter)
         {
-            return new CommandResult(Task.Run(() =>
-            {
-                Thread.Sleep(OpenTransitionTime);
-                Opened?.Invoke(this, EventArgs.Empty);
-                Thread.Sleep(OpenStateTime);
-                Thread.Sleep(CloseTransitionTime);
-            }));
+            return new CommandResult(CycleAsync());
+        }
+
+        private async Task CycleAsync()
+        {
+            await Task.Delay(OpenTransitionTime);
+            Opened?.Invoke(this, EventArgs.Empty);
+            await Task.Delay(OpenStateTime + CloseTransitionTime);
         }
     }
 }

@@ -67,6 +67,7 @@ class Program
         string[] lines;
         try
         {
+            if (new FileInfo(file).Length == 0) return; // still being written
             lines = File.ReadAllLines(file);
             File.Delete(file);
         }
@@ -112,9 +113,12 @@ class Program
         var values = scan.SelectMany(r => new[] { r[3], Number(r[4]), Number(r[5]), Number(r[6]), Number(r[7]) });
         var calName = _ini.TryGetValue("ProjectName", out var project) ? project : "";
 
-        File.WriteAllText(Path.Combine(_ini["ResultPath"], "PSSResults.txt"),
+        // written whole, then renamed into place, so that a reader never sees it half written
+        var results = Path.Combine(_ini["ResultPath"], "PSSResults.txt");
+        File.WriteAllText(results + ".tmp.txt",
             Line(new[] { "TimeStamp", "ID_REC", "ID_SERIES", "CalName", "ApplicationName", "NumSpec", "NumSpecOk", "Used%" }.Concat(properties)) + Environment.NewLine +
             Line(new[] { timeStamp, Id("ID_REC"), Id("ID_SERIES"), calName, "IRIS", numSpec.ToString(), numSpecOk.ToString(), used }.Concat(values)) + Environment.NewLine);
+        File.Move(results + ".tmp.txt", results, true);
 
         var table = _ini["ResultTablePath"];
         if (!Path.HasExtension(table)) table = Path.Combine(table, $"Results_{DateTime.Now:yyyyMMdd}.csv");
