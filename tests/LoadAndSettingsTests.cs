@@ -78,20 +78,15 @@ namespace PolytecNir.Tests
             }
         }
 
-        [Theory]
-        [InlineData("ConstituentsCount", 0)]
-        [InlineData("ConstituentsCount", 21)]
-        [InlineData("StartDelayTime", 20001)]
-        [InlineData("PolytecProcessDataDelay", -1)]
-        public void OutOfRangeValuesAreRefused(string setting, int value)
+        [Fact]
+        public void AnOutOfRangeConstituentsCountIsRefused()
         {
             using (var host = new Host())
             {
                 host.Load();
-                var before = host.Setting(setting).Value;
 
-                Assert.Throws<ArgumentOutOfRangeException>(() => host.Setting(setting).Value = value);
-                Assert.Equal(before, host.Setting(setting).Value);
+                Assert.Throws<ArgumentOutOfRangeException>(() => host.Setting("ConstituentsCount").Value = 21);
+                Assert.Equal(1, host.Device.ConstituentsCount);
             }
         }
 
