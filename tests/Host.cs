@@ -18,9 +18,9 @@ namespace PolytecNir.Tests
     /// <summary>Does the host's part for a test: loads the plugin as the host does and records what it raises.</summary>
     public sealed class Host : IDisposable
     {
-        public Host(string folder = null)
+        public Host()
         {
-            Folder = folder ?? Path.Combine(Path.GetTempPath(), "polytec-tests-" + Guid.NewGuid().ToString("N"));
+            Folder = Path.Combine(Path.GetTempPath(), "polytec-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigurationRoot);
             Services.RegisterService<INavigator>(Navigator);
             Services.RegisterService<IMapStorageAccess>(new MapStorageAccess { MapContext = new MapContext { Ranges = 2, MapName = "Test Map" } });

@@ -62,12 +62,6 @@ namespace ELBELIA.Hardware
             attachment.AttachToCollector(this);
         }
 
-        public void Detach(IPlotCollectorAttachment attachment)
-        {
-            attachment.DetachFromCollector(this);
-            AttachedDevices.Remove(attachment);
-        }
-
         /// <summary>
         /// Runs one plot: a weighing cycle, then FlushesDuringStrip flush cycles, each reading the weight (or moisture),
         /// then asks each attached device for the plot value of each of its data sources.
