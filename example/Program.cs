@@ -49,7 +49,14 @@ namespace PolytecNir.Example
             var triggerGate = (GateActuator)gage.Actuators.Single(a => a.Name == "1.4");
             triggerGate.Opened += (s, e) => File.WriteAllText(Path.Combine(irisFolder, "trigger"), string.Empty);
 
-            plugin.Enable();
+            try
+            {
+                plugin.Enable();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("ERROR: " + ex.Message);
+            }
             if (!plugin.IsEnabled)
             {
                 Console.WriteLine("The plugin could not be enabled");
