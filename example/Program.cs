@@ -45,9 +45,8 @@ namespace PolytecNir.Example
             device.ErrorOccurred += PrintError;
 
             var gage = new GrainGage();
-            var irisFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "IRIS");
             var triggerGate = (GateActuator)gage.Actuators.Single(a => a.Name == "1.4");
-            triggerGate.Opened += (s, e) => File.WriteAllText(Path.Combine(irisFolder, "trigger"), string.Empty);
+            triggerGate.Opened += (s, e) => File.WriteAllText(Path.Combine(((PolytecNirDevice)plugin).PolytecPredOnlineConfigFolder, "trigger"), string.Empty);
 
             try
             {
