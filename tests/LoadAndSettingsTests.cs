@@ -4,6 +4,7 @@ using System.Linq;
 using ELBELIA.Alta.Harvest;
 using ELBELIA.Alta.Setup;
 using ELBELIA.Devices;
+using ELBELIA.Devices.HM800.Modules.Actuators;
 using ELBELIA.Hardware;
 using ELBELIA.Mirus.Attachments.PolytecNIR;
 using Xunit;
@@ -124,6 +125,10 @@ namespace PolytecNir.Tests
                 Assert.Equal(new[] { "none" }.Concat(gage.Actuators.Select(a => a.Name)), pickList.PickListValues);
                 Assert.Equal(12, pickList.GetValueAsInt("Gate 2 Actuator 4"));
                 Assert.Equal("2.4", pickList.GetValueFromInt(12));
+
+                // Auxiliary actuators after the gate modules are numbered on from 17, as in the module list.
+                foreach (var number in Enumerable.Range(1, 5)) gage.Actuators.Add(new GateActuator(0, number));
+                Assert.Equal("0.1", pickList.GetValueFromInt(17));
             }
         }
     }

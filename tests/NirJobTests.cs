@@ -47,7 +47,33 @@ namespace PolytecNir.Tests
         }
 
         [Fact]
-        public void EnableStartsHopFromItsInstalledPlaceAndFindsPredOnlineInHomeIris()
+        public void EnableFindsPredOnlineInTheHopFolderAmongItsSiblingsUnderLocalAppData()
+        {
+            var vendor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Polytec");
+            using (var host = new Host())
+            using (var iris = new Iris(Path.Combine(host.Folder, "iris")))
+            {
+                Directory.CreateDirectory(Path.Combine(vendor, "Other"));
+                Directory.CreateDirectory(Path.Combine(vendor, "PSS-S-HOP"));
+                File.Copy(iris.Ini, Path.Combine(vendor, "PSS-S-HOP", "PredOnline.ini"));
+                try
+                {
+                    host.Load().Enable();
+
+                    Assert.Equal(Path.Combine(vendor, "PSS-S-HOP"), host.Device.PolytecPredOnlineConfigFolder);
+                    Assert.Equal(Path.Combine(iris.Folder, "logistic"), host.Device.LogisticsFileDirectory);
+                }
+                finally
+                {
+                    Directory.Delete(vendor, true);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void EnableStartsHopFromItsInstalledPlaceAndFindsPredOnlineInHomeIris(bool hopStarts)
         {
             var homeIris = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "IRIS");
             var workingDirectory = Environment.CurrentDirectory;
@@ -56,11 +82,13 @@ namespace PolytecNir.Tests
                 new Iris(homeIris).Dispose();
                 var installed = Path.Combine(host.Folder, "Polytec", "PSS-S-HOP");
                 Directory.CreateDirectory(installed);
-                foreach (var file in Directory.GetFiles(Iris.LauncherFolder))
+                foreach (var file in hopStarts ? Directory.GetFiles(Iris.LauncherFolder) : new string[0])
                 {
                     File.Copy(file, Path.Combine(installed, Path.GetFileName(file) == "IRIS" ? "IRIS.exe" : Path.GetFileName(file)));
                 }
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(host.Folder, "registry"));
+                if (!hopStarts) File.WriteAllText(Path.Combine(installed, "IRIS.exe"), "not a program");
+                // Mono reads the registry's folder once a process: one for all the tests.
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetDirectoryName(homeIris), "registry"));
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PolytecHop"))
                 {
                     key.SetValue("DisplayName", "Polytec PSS-S-HOP");
@@ -70,6 +98,14 @@ namespace PolytecNir.Tests
                 {
                     var device = host.Load();
                     device.Enable();
+                    if (!hopStarts)
+                    {
+                        // HOP could not be started and the user did not retry: the collection setup warns.
+                        device.SetupForCollect();
+                        Assert.True(device.IsEnabled);
+                        Assert.Contains("Polytec HOP software may not be running", host.Warnings);
+                        return;
+                    }
 
                     Assert.Single(Process.GetProcessesByName("IRIS"));
                     Assert.Equal(Path.Combine(homeIris, "logistic"), device.LogisticsFileDirectory);

@@ -538,10 +538,10 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             }
             LoadPolytecPredOnlineIniFileSettings();
 
-            if (_polytecProcess.HasExited || !_polytecProcess.Responding)
+            if (_polytecProcess == null || _polytecProcess.HasExited || !_polytecProcess.Responding)
             {
                 ValidatePssHopServiceRunning();
-                if (_polytecProcess.HasExited || !_polytecProcess.Responding)
+                if (_polytecProcess == null || _polytecProcess.HasExited || !_polytecProcess.Responding)
                 {
                     RaiseWarningOccurred(new WarningEventArgs("Polytec HOP software may not be running"));
                 }
@@ -942,9 +942,10 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             {
                 return null;
             }
-            if (dirs.Length == 1 && dirs[0].Contains(folderNameToFind))
+            var matchingDir = dirs.FirstOrDefault(dir => Path.GetFileName(dir).Contains(folderNameToFind));
+            if (matchingDir != null)
             {
-                return dirs[0];
+                return matchingDir;
             }
 
             foreach (var dir in dirs)

@@ -149,7 +149,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 }
             }
 
-            int gateCounter = -1;
+            int gateCounter = 0;
             foreach (var actuator in _polytecNirDevice.GrainGage.Actuators.OfType<GateActuator>())
             {
                 if (actuator.RelativeModuleActuatorNumber == 1)
@@ -158,7 +158,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 }
 
                 int actuatorNumber = actuator.RelativeModuleActuatorNumber + (8 * (gateCounter - 1));
-                if (actuator.AbsoluteActuatorNumber == actuatorNumber)
+                if (actuatorNumber == value)
                 {
                     return actuator.Name;
                 }
