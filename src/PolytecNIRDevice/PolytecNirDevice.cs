@@ -86,6 +86,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
         private readonly ActuatorPickList _actuatorPortsPickList;
         private readonly IList<DeviceProperty> _constituentDataSourceProperties;
         private readonly ManualResetEvent _fileWatcherFileCreatedEvent;
+        private readonly object _logisticsFileLock = new object();
         
         private DeviceProperty _applicationProperty;
         private DeviceProperty _calNameProperty;
@@ -430,7 +431,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             }
             var sw = Stopwatch.StartNew();
 
-            lock (LogisticsFileDirectory)
+            lock (_logisticsFileLock)
             {
                 if (sw.ElapsedMilliseconds > 300)
                 {
@@ -628,14 +629,14 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             if (_lastReference.IsRunning)
             {
                 Logger.InfoFormatted("Requesting new reference measurement, last measurement was {0:N2} s ago",
-                    _lastReference.Elapsed.Seconds);
+                    _lastReference.Elapsed.TotalSeconds);
             }
             else
             {
                 Logger.InfoFormatted("Requesting a reference measurement");
             }
 
-            lock (LogisticsFileDirectory)
+            lock (_logisticsFileLock)
             {
                 if (WriteLogisticsFile("reference.us", "REF=JA", true))
                 {
@@ -1157,7 +1158,8 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 foreach (
                     var polytecKey in key.GetSubKeyNames().Select(key.OpenSubKey)) 
                 {
-                    regValue = polytecKey.GetValue("DisplayName") as string;
+                    regValue = polytecKey?.GetValue("DisplayName") as string;
+                    polytecKey?.Close();
                     if (regValue != null)
                     {
                         if (regValue.Contains("Polytec IRIS PSS-S-HOP") || regValue.Contains("Polytec PSS-S-HOP"))
@@ -1178,7 +1180,8 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 {
                     foreach (var polytecKey in key.GetSubKeyNames().Select(keyName => key.OpenSubKey(keyName)))
                     {
-                        regValue = polytecKey.GetValue("DisplayName") as string;
+                        regValue = polytecKey?.GetValue("DisplayName") as string;
+                        polytecKey?.Close();
                         if (regValue != null)
                         {
                             if (regValue.Contains("Polytec IRIS PSS-S-HOP") || regValue.Contains("Polytec PSS-S-HOP"))
@@ -1466,7 +1469,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 {
                     foreach (var error in extraction.ParseErrors)
                     {
-                        Logger.WarnFormatted("PSSResults Parse Error line {0}: ", error.LineNumbers.FirstOrDefault(), error.Message);
+                        Logger.WarnFormatted("PSSResults Parse Error line {0}: {1}", error.LineNumbers.FirstOrDefault(), error.Message);
                     }
                 }
 
@@ -1552,7 +1555,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                                         if (constituentNumber <= 0 )
                                         {
                                             Logger.ErrorFormatted("Invalid constituent number in PSSResults file. Header: {0} Row#: {1}", headerItem, rowNumber);
-                                            continue;
+                                            break;
                                         }
                                         if (!constituentDataDictionary.ContainsKey(constituentNumber))
                                         {

@@ -111,6 +111,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             {
                 ConstituentsCount = device.ConstituentsCount,
                 StartDelayTime = device.StartDelayTime,
+                PostPlotTrigger = Settings.PostPlotTrigger,
                 SampleTrigger = device.SampleTrigger,
                 PolytecPredOnlineConfigFolder = device.PolytecPredOnlineConfigFolder,
                 TriggerActuatorPort = device.TriggerActuatorPort,

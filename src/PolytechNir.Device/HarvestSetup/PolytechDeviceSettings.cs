@@ -45,7 +45,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
         protected bool Equals(PolytechDeviceSettings other)
         {
             return ConstituentsCount == other.ConstituentsCount && StartDelayTime == other.StartDelayTime &&
-                   PostPlotTrigger.Equals(other.PostPlotTrigger) &&
+                   PostPlotTrigger.Equals(other.PostPlotTrigger) && SampleTrigger == other.SampleTrigger &&
                    string.Equals(PolytecPredOnlineConfigFolder, other.PolytecPredOnlineConfigFolder) &&
                    string.Equals(TriggerActuatorPort, other.TriggerActuatorPort) && SampleTime == other.SampleTime &&
                    string.Equals(PolytecResultTablePath, other.PolytecResultTablePath) &&
@@ -72,6 +72,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                            (PolytecPredOnlineConfigFolder != null ? PolytecPredOnlineConfigFolder.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (TriggerActuatorPort != null ? TriggerActuatorPort.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ SampleTime;
+                hashCode = (hashCode * 397) ^ (int)SampleTrigger;
                 hashCode = (hashCode * 397) ^
                            (PolytecResultTablePath != null ? PolytecResultTablePath.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^
