@@ -82,11 +82,17 @@ namespace PolytecNir.Tests
                 new Iris(homeIris).Dispose();
                 var installed = Path.Combine(host.Folder, "Polytec", "PSS-S-HOP");
                 Directory.CreateDirectory(installed);
-                foreach (var file in hopStarts ? Directory.GetFiles(Iris.LauncherFolder) : new string[0])
+                if (hopStarts)
                 {
-                    File.Copy(file, Path.Combine(installed, Path.GetFileName(file) == "IRIS" ? "IRIS.exe" : Path.GetFileName(file)));
+                    foreach (var file in Directory.GetFiles(Iris.LauncherFolder))
+                    {
+                        File.Copy(file, Path.Combine(installed, Path.GetFileName(file) == "IRIS" ? "IRIS.exe" : Path.GetFileName(file)));
+                    }
                 }
-                if (!hopStarts) File.WriteAllText(Path.Combine(installed, "IRIS.exe"), "not a program");
+                else
+                {
+                    File.WriteAllText(Path.Combine(installed, "IRIS.exe"), "not a program");
+                }
                 // Mono reads the registry's folder once a process: one for all the tests.
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetDirectoryName(homeIris), "registry"));
                 using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\PolytecHop"))
