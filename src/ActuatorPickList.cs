@@ -75,7 +75,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
 
                 int absoluteActuatorNumber;
 
-                if (int.TryParse((string)value, out absoluteActuatorNumber))
+                if (int.TryParse(valueAsString, out absoluteActuatorNumber))
                 {
                     return absoluteActuatorNumber;
                 }
@@ -106,8 +106,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             }
             if (value is int)
             {
-                var actuatorIndex = System.Convert.ToInt32(value);
-                return actuatorIndex.ToString();
+                return value.ToString();
             }
 
             _polytecNirDevice.Logger.ErrorFormatted($"Unexpected actuator value: {value}");

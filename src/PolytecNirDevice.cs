@@ -28,7 +28,6 @@ using ELBELIA.Plugins;
 using JS.Common.Csv;
 using JS.Common.Units;
 using Microsoft.Win32;
-using Alta3 = ELBELIA.Alta;
 using ErrorEventArgs = ELBELIA.Devices.ErrorEventArgs;
 
 namespace ELBELIA.Mirus.Attachments.PolytecNIR
@@ -37,7 +36,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
     {
         public override string Version { get; } = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion;
 
-        private readonly Alta3.IApplicationServiceProvider _services;
+        private readonly IApplicationServiceProvider _services;
         #region Private Member Variables
         private readonly ManualResetEvent _sampleEvent = new ManualResetEvent(true);
         [Localizable(false)]
@@ -140,7 +139,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             CreateDatasourceConsitituents(20);
             _fileWatcherFileCreatedEvent = new ManualResetEvent(false);
 
-            Alta.Map.ReservedTraits.TranslateDeviceProperty += new EventHandler<DevicePropertyTranslationEventArgs>(WhenDevicePropertyTranslationOccurs);
+            ReservedTraits.TranslateDeviceProperty += WhenDevicePropertyTranslationOccurs;
 
             if (_services != null)
             {
@@ -288,7 +287,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 {
                     return FILENAME;
                 }
-                return System.IO.Path.Combine(PolytecResultPath, FILENAME);
+                return Path.Combine(PolytecResultPath, FILENAME);
             }
         }
 
@@ -605,7 +604,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             else
             {
                 Logger.WarnFormatted("Trigger actuator not properly configured so setup reference measurement cannot be taken.");
-                if (TriggerActuatorPort == "none" && SampleTrigger != SampleTrigger.External)
+                if (TriggerActuatorPort == ActuatorPickList.None && SampleTrigger != SampleTrigger.External)
                 {
                     RaiseWarningOccurred(new WarningEventArgs("Trigger Actuator is set to None. Setup Reference measurement skipped."));
                 }
@@ -1278,7 +1277,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                         }
                     }
                 }
-                else if ( TriggerActuatorPort != "none" )
+                else if ( TriggerActuatorPort != ActuatorPickList.None )
                 {
                     Logger.Warn("No trigger actuator configured for sample");
                     RaiseWarningOccurred(new WarningEventArgs("Could not find trigger actuator to start NIR sample measurement"));
@@ -1880,7 +1879,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             {
                 _flushesStarted = 0;
             }
-            if (_flushesStarted == GrainGage.FlushesDuringStrip || ((IPlotCollector)GrainGage).CollectionMode == CollectionMode.PreMature )
+            if (_flushesStarted == GrainGage.FlushesDuringStrip || GrainGage.CollectionMode == CollectionMode.PreMature )
             {
                 Logger.DebugFormatted("Final cycle after {0} flushes", _flushesStarted);
                 _finalCycle = true;
@@ -2214,7 +2213,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             }
             _triggerActuator = null;
 
-            if (TriggerActuatorPort == "none")
+            if (TriggerActuatorPort == ActuatorPickList.None)
             {
                 Logger.DebugFormatted("Trigger actuator not configured");
                 return;
@@ -2237,7 +2236,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 }
             }
             Logger.WarnFormatted("Could not find trigger actuator '{0}' based on actuator name or absolute actuator number", TriggerActuatorPort);
-            int? absActNum = new ActuatorPickList(this).GetValueAsInt(TriggerActuatorPort);
+            int? absActNum = _actuatorPortsPickList.GetValueAsInt(TriggerActuatorPort);
             if (absActNum.HasValue)
             {
                 foreach (var actuator in GrainGage.Actuators)
