@@ -1084,11 +1084,11 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                     validateAttempt++;
                     if (e.Retry)
                     {
-                        var ppHopPath = GetPolytecProgramPath();
+                        var hopPath = GetPolytecProgramPath();
                         try
                         {
                             Logger.InfoFormatted("Attempting to start the polytec HOP software");
-                            _polytecProcess = Process.Start(ppHopPath);
+                            _polytecProcess = Process.Start(hopPath);
                             Logger.Debug("Found running HOP software process");
 
                         } catch (Exception ex)
@@ -1148,7 +1148,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
         private static string GetPolytecProgramPath()
         {
             string regValue;
-            bool showWarning = false;
+            bool hopInstalled = false;
             
             const String POLYTEC_X64_REG_LOCATION = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             var key = Registry.LocalMachine.OpenSubKey(POLYTEC_X64_REG_LOCATION);
@@ -1163,7 +1163,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                     {
                         if (regValue.Contains("Polytec IRIS PSS-S-HOP") || regValue.Contains("Polytec PSS-S-HOP"))
                         {
-                            showWarning = true;
+                            hopInstalled = true;
                             break;
                         }
                     }
@@ -1171,7 +1171,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 }
                 key.Close();
             }
-            if (!showWarning )
+            if (!hopInstalled )
             {
                 const String POLYTEC_REG_LOCATION = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
                 key = Registry.LocalMachine.OpenSubKey(POLYTEC_REG_LOCATION);
@@ -1185,7 +1185,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                         {
                             if (regValue.Contains("Polytec IRIS PSS-S-HOP") || regValue.Contains("Polytec PSS-S-HOP"))
                             {
-                                showWarning = true;
+                                hopInstalled = true;
                                 break;
                             }
                         }
@@ -1193,7 +1193,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                     key.Close();
                 }
             }
-            if (showWarning)
+            if (hopInstalled)
             {
                 var programFilesLocation =
                         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Polytec", "PSS-S-HOP");
@@ -1429,16 +1429,16 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                         if (warnMissingFile)
                         {
                             Logger.WarnFormatted("PSSResults txt file did not exist at '{0}'.  Attempting to retrieve data from csv results table.", PSSResultFilepath);
-                            string _polytecResultPath = GetPolytecResultTableFilepath(PolytecResultTablePath);
-                            if (_polytecResultPath != null && File.Exists(_polytecResultPath))
+                            string resultTablePath = GetPolytecResultTableFilepath(PolytecResultTablePath);
+                            if (resultTablePath != null && File.Exists(resultTablePath))
                             {
-                                Logger.InfoFormatted("Found a polytec result table at {0}", _polytecResultPath);
+                                Logger.InfoFormatted("Found a polytec result table at {0}", resultTablePath);
                             } else
                             {
                                 Logger.Warn("Failed to find a CSV data file");
                                 throw new FileNotFoundException();
                             }
-                            ParsePolytecResultTable(_polytecResultPath);
+                            ParsePolytecResultTable(resultTablePath);
                             return true;
                         } 
                         throw new FileNotFoundException();
@@ -1525,19 +1525,19 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                                     baseData.ApplicationName = row[columnIndex];
                                     break;
                                 case "numspec":
-                                    int value;
-                                    int.TryParse(row[columnIndex], out value);
-                                    baseData.NumSpec = value;
+                                    int numSpec;
+                                    int.TryParse(row[columnIndex], out numSpec);
+                                    baseData.NumSpec = numSpec;
                                     break;
                                 case "numspecok":
-                                    int value2;
-                                    int.TryParse(row[columnIndex], out value2);
-                                    baseData.NumSpecOk = value2;
+                                    int numSpecOk;
+                                    int.TryParse(row[columnIndex], out numSpecOk);
+                                    baseData.NumSpecOk = numSpecOk;
                                     break;
                                 case "used%":
-                                    int value3;
-                                    int.TryParse(row[columnIndex], out value3);
-                                    baseData.NumSpecOkPercent = value3;
+                                    int usedPercent;
+                                    int.TryParse(row[columnIndex], out usedPercent);
+                                    baseData.NumSpecOkPercent = usedPercent;
                                     break;
                                 case "spectrometerserialno":
                                     Logger.InfoFormatted("Received result data for serial number {0} with timestamp {1} and ID: {2}", row[columnIndex], baseData.TimeStamp, baseData.IdRec);
@@ -2359,7 +2359,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
 
         private void CreateDatasourceConsitituents(int count)
         {
-            var numFormatter = new DecimalPropertyValueValidator(Single.MinValue, Single.MaxValue, 4);
+            var decimalValidator = new DecimalPropertyValueValidator(Single.MinValue, Single.MaxValue, 4);
             var decimalFormatter = new DecimalValueFormatter(5, 4);
             var defaultUnits = new DevicePropertyUnits(Unit.None, Unit.None, Unit.None);
             
@@ -2368,7 +2368,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             {
                 var dataSourceKey = String.Format("{0}{1}", NirDataSourceValuePropertyName, i);
                 var dataSourceProperty = RegisterDetachedProperty<double>(dataSourceKey, new DevicePropertyMetadata(dataSourceKey),
-                    new DevicePropertyValueMetadata(numFormatter, decimalFormatter,defaultUnits ));
+                    new DevicePropertyValueMetadata(decimalValidator, decimalFormatter,defaultUnits ));
 
                 var constituentName = string.Format("{0}{1}", NirDependancyNamePropertyName, i);
                 RegisterDetachedProperty<string>(constituentName, new DevicePropertyMetadata(constituentName))
@@ -2376,17 +2376,17 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
                 
                 var uKey = String.Format("{0}{1}", NirDependancyUPropertyName, i);
                 RegisterDetachedProperty<double>(uKey, new DevicePropertyMetadata(uKey),
-                    new DevicePropertyValueMetadata(numFormatter, decimalFormatter, defaultUnits))
+                    new DevicePropertyValueMetadata(decimalValidator, decimalFormatter, defaultUnits))
                     .AsDependency(dataSourceProperty);
                 
                 var hKey = String.Format("{0}{1}", NirDependancyHPropertyName, i);
                 RegisterDetachedProperty<double>(hKey, new DevicePropertyMetadata(hKey),
-                    new DevicePropertyValueMetadata(numFormatter, decimalFormatter, defaultUnits))
+                    new DevicePropertyValueMetadata(decimalValidator, decimalFormatter, defaultUnits))
                     .AsDependency(dataSourceProperty);
 
                 var sKey = String.Format("{0}{1}", NirDependancySPropertyName, i);
                 RegisterDetachedProperty<double>(sKey, new DevicePropertyMetadata(sKey),
-                new DevicePropertyValueMetadata(numFormatter, decimalFormatter, defaultUnits))
+                new DevicePropertyValueMetadata(decimalValidator, decimalFormatter, defaultUnits))
                 .AsDependency(dataSourceProperty);
 
                 _timeStampProperty.AsDependency(dataSourceProperty);

@@ -15,7 +15,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
         private const string SettingsFileName = "PolytechNirDeviceSettings.cfg";
 
         private PolytecNirDevice _plugin;
-        private PolytecNirSettingsProvider _pluginSettings;
+        private PolytecNirSettingsProvider _settingsProvider;
         private string _settingsFilePath;
         private PluginConfiguration _configuration;
         private PolytecHarvestSetup _harvestSetup;
@@ -38,7 +38,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
             _settingsFilePath = Path.Combine(configuration.ConfigurationRoot, SettingsFileName);
             LoadSettings(_plugin);
 
-            _pluginSettings = new PolytecNirSettingsProvider(_plugin);
+            _settingsProvider = new PolytecNirSettingsProvider(_plugin);
             _harvestSetup = new PolytecHarvestSetup(_plugin);
 
             return _plugin;
@@ -80,7 +80,7 @@ namespace ELBELIA.Mirus.Attachments.PolytecNIR
 
         public void RegisterServices(IPluginServiceRegistrar serviceRegistrar)
         {
-            serviceRegistrar.RegisterService((ISettingPanelProvider)_pluginSettings);
+            serviceRegistrar.RegisterService((ISettingPanelProvider)_settingsProvider);
             serviceRegistrar.RegisterService((ICollectionAware)_plugin);
             serviceRegistrar.RegisterService((IDiagnosticsProvider)_plugin);
             serviceRegistrar.RegisterService((IKeyHandler)_plugin);
